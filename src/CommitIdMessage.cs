@@ -67,7 +67,7 @@ namespace TellJiraBitBucketBuildIsDone
             var issues = Program.ParseIssueIds(overrideActualMessage);
             // Union drops issue ids repeated between the two messages.
             if (!string.IsNullOrEmpty(additionalIssuesMessage))
-                issues = issues.Union(Program.ParseIssueIds(additionalIssuesMessage));
+                issues = issues.Union(Program.ParseIssueIds(additionalIssuesMessage)).ToList();
 
             var display = Worker.BitBucketXfc.CommitDisplayId(commitId);
             var commitScreenUri = Worker.BitBucketXfc.CommitUri(commitId);

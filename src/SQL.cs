@@ -22,8 +22,8 @@ namespace TellJiraBitBucketBuildIsDone {
         SqlTransaction transaction = null;
         SqlConnection conn = null;
         /// <summary>
-        /// All connection settings are locked once a connection object exists, and both
-        /// constructors create one, so these setters throw after construction.
+        /// All connection settings are locked once a connection object exists. The parameterless
+        /// constructor creates one at once; otherwise the Connection getter creates it on first use.
         /// </summary>
         public string Usr { get { return _usr; } set { if (conn != null) throw new InvalidOperationException("Connection user may not change after the connection is open."); _usr = value; } }
         public string Pwd { set { if (conn != null) throw new InvalidOperationException("Connection password may not change after the connection is open."); _pwd = value; } }
@@ -52,8 +52,6 @@ namespace TellJiraBitBucketBuildIsDone {
             Db = db;
             Usr = usr;
             Pwd = pwd;
-            conn = new SqlConnection();
-            conn.ConnectionString = GetConnStr();
         }
         //--------------------------------------------------------------------------------
         string GetConnStr() {
@@ -108,7 +106,7 @@ namespace TellJiraBitBucketBuildIsDone {
                 // If disposing equals true, dispose all managed and unmanaged resources.
                 if (disposing) {
                     RollbackTransaction();
-                    conn.Dispose();
+                    conn?.Dispose();
                 }
                 // Note disposing has been done.
                 disposed = true;
