@@ -38,8 +38,7 @@ namespace Stubs {
                 else if (pullRequest != null && parts.Length == 10 && parts[9] == "commits")
                     answer = new JObject(
                         new JProperty("values", new JArray(((JArray)pullRequest["commits"] ?? new JArray())
-                            .Select(id => new JObject(new JProperty("id", id))))),
-                        new JProperty("isLastPage", true));
+                            .Select(id => new JObject(new JProperty("id", id))))));
             }
             if (answer == null) Reply(context, 404, "{\"errors\":[{\"message\":\"not found\"}]}", "application/json");
             else ReplyJson(context, answer);

@@ -20,7 +20,7 @@ using NpgsqlTypes;
 namespace Stubs {
     class SqlServerStub {
         const byte PacketReply = 0x04, PacketRpc = 0x03, PacketLogin7 = 0x10, PacketTransaction = 0x0E, PacketPreLogin = 0x12;
-        const byte TypeIntN = 0x26, TypeDateTimeN = 0x6F, TypeBitN = 0x68, TypeVarChar = 0xA7, TypeChar = 0xAF, TypeNVarChar = 0xE7, TypeNChar = 0xEF, TypeTvp = 0xF3;
+        const byte TypeIntN = 0x26, TypeDateTimeN = 0x6F, TypeVarChar = 0xA7, TypeNVarChar = 0xE7, TypeTvp = 0xF3;
         const ushort DoneFinal = 0x00, DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         const int PacketSize = 4096;
         // Latin1_General code page 1252, as SQL_Latin1_General_CP1_CI_AS describes it.
@@ -291,13 +291,10 @@ namespace Stubs {
             switch (info.Type) {
                 case TypeIntN:
                 case TypeDateTimeN:
-                case TypeBitN:
                     info.Length = reader.ReadByte();
                     break;
                 case TypeVarChar:
-                case TypeChar:
                 case TypeNVarChar:
-                case TypeNChar:
                     info.Length = reader.ReadUInt16();
                     reader.ReadBytes(5);    // collation
                     break;
@@ -325,21 +322,11 @@ namespace Stubs {
         static object ReadValue(BinaryReader reader, TypeInfo info) {
             switch (info.Type) {
                 case TypeIntN:
-                    switch (reader.ReadByte()) {
-                        case 0: return DBNull.Value;
-                        case 1: return (int)reader.ReadByte();
-                        case 2: return (int)reader.ReadInt16();
-                        case 4: return reader.ReadInt32();
-                        default: return reader.ReadInt64();
-                    }
-                case TypeBitN:
-                    return reader.ReadByte() == 0 ? DBNull.Value : (object)(reader.ReadByte() != 0);
+                    return reader.ReadByte() == 0 ? DBNull.Value : (object)reader.ReadInt32();
                 case TypeDateTimeN:
-                    switch (reader.ReadByte()) {
-                        case 0: return DBNull.Value;
-                        case 4: return new DateTime(1900, 1, 1).AddDays(reader.ReadUInt16()).AddMinutes(reader.ReadUInt16());
-                        default: return new DateTime(1900, 1, 1).AddDays(reader.ReadInt32()).AddMilliseconds(Math.Round(reader.ReadUInt32() * 10 / 3.0));
-                    }
+                    // Days since 1900 and three-hundredths of a second since midnight.
+                    return reader.ReadByte() == 0 ? DBNull.Value
+                        : (object)new DateTime(1900, 1, 1).AddDays(reader.ReadInt32()).AddMilliseconds(Math.Round(reader.ReadUInt32() * 10 / 3.0));
                 case TypeTvp:
                     // One array of the first column's values, which is all that dbo.Varchar50InParm holds.
                     var values = new List<string>();
@@ -361,14 +348,13 @@ namespace Stubs {
                         if (length == 0xFFFF) return DBNull.Value;
                         bytes = reader.ReadBytes(length);
                     }
-                    return info.Type == TypeNVarChar || info.Type == TypeNChar ? Encoding.Unicode.GetString(bytes) : VarCharEncoding.GetString(bytes);
+                    return info.Type == TypeNVarChar ? Encoding.Unicode.GetString(bytes) : VarCharEncoding.GetString(bytes);
             }
         }
 
         static NpgsqlParameter PostgresParameter(Parameter parameter) {
             var type = parameter.Type.Type == TypeIntN ? NpgsqlDbType.Integer
                 : parameter.Type.Type == TypeDateTimeN ? NpgsqlDbType.Timestamp
-                : parameter.Type.Type == TypeBitN ? NpgsqlDbType.Boolean
                 : parameter.Type.Type == TypeTvp ? NpgsqlDbType.Array | NpgsqlDbType.Text
                 : NpgsqlDbType.Text;
             return new NpgsqlParameter { NpgsqlDbType = type, Value = parameter.Value };

@@ -20,11 +20,9 @@ namespace Stubs {
                 return;
             }
             var xml = new XElement("build",
-                new XAttribute("id", path.Substring(BuildPath.Length)),
                 new XAttribute("buildTypeId", (string)build["buildTypeId"] ?? ""),
                 new XAttribute("branchName", (string)build["branchName"] ?? ""),
                 new XElement("buildType",
-                    new XAttribute("id", (string)build["buildTypeId"] ?? ""),
                     new XAttribute("name", (string)build["buildTypeName"] ?? ""),
                     new XAttribute("projectId", (string)build["projectId"] ?? ""),
                     new XAttribute("projectName", (string)build["projectName"] ?? "")),
