@@ -64,19 +64,19 @@ namespace TellJiraBitBucketBuildIsDone
 
         /// <summary>
         /// Caches the JSON of the last pull request fetched, so the title and destination for the
-        /// same id cost one request. The id is stored before the fetch, so after a failed fetch a
-        /// repeat call with that id returns the previous JSON.
+        /// same id cost one request. The id is stored only after a successful fetch, so a repeat
+        /// call after a failed fetch tries again.
         /// </summary>
         string GetPullRequestJSon(string pullRequestId)
         {
             if (pullRequestId != PullRequestId)
             {
-                PullRequestId = pullRequestId;
                 Uri target = new Uri(BitBucketBaseUri, "rest/api/1.0/projects/" + Project + "/repos/" +
-                     Repository + "/pull-requests/" + PullRequestId);
+                     Repository + "/pull-requests/" + pullRequestId);
                 try
                 {
                     PullRequestJSon = GetBitBucketData(target);
+                    PullRequestId = pullRequestId;
                 }
                 catch (WebException e)
                 {
@@ -84,7 +84,7 @@ namespace TellJiraBitBucketBuildIsDone
                     // A missing pull request becomes a ProgramException carrying code 10. Every
                     // other web error is rethrown unchanged.
                     if (response?.StatusCode == HttpStatusCode.NotFound)
-                        throw new ProgramException("Pull request " + PullRequestId +
+                        throw new ProgramException("Pull request " + pullRequestId +
                                                    " does not exist in " + Repository, 10);
                     throw;
                 }
@@ -93,16 +93,16 @@ namespace TellJiraBitBucketBuildIsDone
         }
         /// <summary>
         /// Caches only the last commit, so alternating between two commit ids refetches each time.
-        /// As with pull requests, the id is stored before the request is made.
+        /// As with pull requests, the id is stored only after the request succeeds.
         /// </summary>
         string GetCommitJSon(string commit)
         {
             if (Commit != commit)
             {
-                Commit = commit;
                 Uri target = new Uri(BitBucketBaseUri, "rest/api/1.0/projects/" + Project + "/repos/" +
                     Repository + "/commits/" + commit);
                 CommitJSon = GetBitBucketData(target);
+                Commit = commit;
             }
             return CommitJSon;
         }

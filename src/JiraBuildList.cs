@@ -183,7 +183,7 @@ namespace TellJiraBitBucketBuildIsDone
             {
                 if (firstLen + 4 > maxLength) // Cut off the end
                 {
-                    return _contents.First().ToString().Remove(maxLength - 3) + "...";
+                    return string.Concat(_contents.First().ToString().Take(maxLength - 3)) + "...";
                 }
                 return TakeListUptoLength(_contents, maxLength - 4) + ";...";
             }

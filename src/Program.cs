@@ -29,7 +29,7 @@ namespace TellJiraBitBucketBuildIsDone {
                 // the alternate, until a -jiraOrder option says otherwise.
                 var etoolsXfc = new JiraXfc {JiraInstanceId = "ETools", BaseUrl = "https://jira.example/rest/api/latest/", EToolsStyle = true};
                 // Stays true until a -jiraOrder option is seen; while true, naming ETools in
-                // -baseUrl or -credentials puts it in the alternate slot as well.
+                // -baseUrl or -credentials keeps the legacy instance in the alternate slot (EL).
                 var isELegacyOrder = true;
                 var bitBucketXfc = new BitBucketXfc {CredentialCache = rcCache};
                 var teamCityXfc = new TeamCityXfc {CredentialCache = rcCache};
@@ -65,9 +65,9 @@ namespace TellJiraBitBucketBuildIsDone {
                                 switch (baseType.ToUpperInvariant()) {
                                     case "JE":
                                     case "JETOOLS":
-                                        // The primary slot already holds ETools by default, so
-                                        // this also makes the alternate the same ETools instance.
-                                        if (isELegacyOrder) worker.AltJiraXfc = etoolsXfc;
+                                        // The primary slot already holds ETools by default, and
+                                        // the legacy instance stays the alternate.
+                                        if (isELegacyOrder) worker.AltJiraXfc = jiraXfc;
                                         etoolsXfc.BaseUrl = baseUrl;
                                         break;
 
@@ -117,7 +117,7 @@ namespace TellJiraBitBucketBuildIsDone {
                                 switch (credentialType.ToUpperInvariant()) {
                                     case "JE":
                                     case "JETOOLS":
-                                        if (isELegacyOrder) worker.AltJiraXfc = etoolsXfc;
+                                        if (isELegacyOrder) worker.AltJiraXfc = jiraXfc;
                                         etoolsXfc.Username = user;
                                         etoolsXfc.Password = password;
                                         break;
@@ -381,8 +381,8 @@ namespace TellJiraBitBucketBuildIsDone {
         }
 
        static void GetCredentialsFromFile(string fileSpec, out string user, out string password) {
-           // The whole file is used as-is, so a trailing newline becomes part of the password.
-           var content = File.ReadAllText(fileSpec);
+           // Trailing line breaks are dropped, so a file ending in a newline gives the bare password.
+           var content = File.ReadAllText(fileSpec).TrimEnd('\r', '\n');
             SplitColon(content,out user,out password);
         }
 

@@ -155,7 +155,8 @@ namespace TellJiraBitBucketBuildIsDone {
         //--------------------------------------------------------------------------------
         public void RollbackTransaction() {
             if (transaction != null) {
-                transaction.Rollback();
+                // A transaction that the server already ended has no connection and needs no rollback.
+                if (transaction.Connection != null) transaction.Rollback();
                 transaction = null;
             }
         }

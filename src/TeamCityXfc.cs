@@ -105,9 +105,9 @@ namespace TellJiraBitBucketBuildIsDone {
             // Only the most recent build is cached, so calls that alternate between build ids
             // fetch again each time.
             if (buildId == lastBuildId) return lastBuildReport;
-            lastBuildId = buildId;
-            // The cache is cleared before the request, so a failed fetch leaves the id recorded
-            // with a null report and a retry of the same id returns null.
+            // The cache is cleared before the request and the id is recorded only with its report,
+            // so a retry after a failed fetch fetches again.
+            lastBuildId = "";
             lastBuildReport = null;
             Uri fullUrl = new Uri(TeamCityRestUri, "builds/id:"+buildId);
             using (var client = TeamCityClient()) {
@@ -116,6 +116,7 @@ namespace TellJiraBitBucketBuildIsDone {
                     Debug.Assert(rawBuildData != null, "rawBuildData != null");
                     doc.Load(rawBuildData);
                     lastBuildReport = doc;
+                    lastBuildId = buildId;
                     return doc;
                 }
             }

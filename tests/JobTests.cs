@@ -66,6 +66,12 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
                 Assert.Equal("||Branch||Version||Build Date||BuildCommit||Commits This Issue||", sccData[2]);
                 Assert.StartsWith("|[demo-repo-main|", sccData[3]);
                 Assert.Contains("DEMO-3, DEMO-4 Parser rewrite (PR#7)", sccData[3]);
+
+                // A failed commit fetch is not cached as the commit fetched before it.
+                var bitBucket = standIns.BitBucket();
+                Assert.Equal("DEMO-2 Add build step", bitBucket.CommitMessage("2222222222222222222222222222222222222222"));
+                Assert.Throws<System.Net.WebException>(() => bitBucket.CommitMessage("9999"));
+                Assert.Throws<System.Net.WebException>(() => bitBucket.CommitParents("9999"));
             }
         }
 
@@ -94,6 +100,12 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
                 var missing = standIns.Run("103", "1.0.103", "P:99");
                 Assert.Equal(10, missing.Code);
                 Assert.Contains("Pull request 99 does not exist in demo-repo", missing.Error);
+
+                // A failed pull request fetch is not cached as the pull request fetched before it.
+                var bitBucket = standIns.BitBucket();
+                Assert.Equal("DEMO-6 New report", bitBucket.PullRequestTitle("8"));
+                Assert.Throws<ProgramException>(() => bitBucket.PullRequestTitle("99"));
+                Assert.Throws<ProgramException>(() => bitBucket.PullRequestDestination("99"));
             }
         }
 
@@ -127,7 +139,7 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
                     File.Copy(file, copy);
                 }
                 var credentialFile = Path.Combine(programDirectory, "teamcity.credentials");
-                File.WriteAllText(credentialFile, "tc:tcpass");
+                File.WriteAllText(credentialFile, "tc:tcpass\n");
                 var configFile = Path.Combine(programDirectory, "TellJiraBitBucketBuildIsDone.dll.config");
                 File.WriteAllText(configFile, File.ReadAllText(configFile)
                     .Replace("\"TCCredentialFile\" value=\"\"", $"\"TCCredentialFile\" value=\"{credentialFile}\"")
@@ -147,7 +159,7 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
                 Assert.Contains("Login failed for user 'vss'", refused.Error);
 
                 var vssFile = Path.Combine(programDirectory, "vss.credentials");
-                File.WriteAllText(vssFile, "vss:vsspass");
+                File.WriteAllText(vssFile, "vss:vsspass\r\n");
                 var build = StandIns.Run(new[] { "102", "1.0.102", "B:main", "-cr:V:@" + vssFile }.Concat(options), programDirectory);
                 Assert.Equal(0, build.Code);
                 Assert.Equal("demo-repo-main:1.0.102", standIns.JiraField("jira", "DEMO-5", "Release Fixed"));

@@ -66,7 +66,7 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
         public List<string> Options(bool credentials = true) {
             var options = new List<string> {
                 "-p:DEMO", "-r:demo-repo", "-b:TC:" + Url("teamCity"), "-b:BB:" + Url("bitBucket"),
-                "-b:J:" + Url("jira", "rest/api/latest/"), "-b:JE:" + Url("jiraETools", "rest/api/latest/"), "-jo:EL",
+                "-b:J:" + Url("jira", "rest/api/latest/"), "-b:JE:" + Url("jiraETools", "rest/api/latest/"),
                 "-vs:127.0.0.1," + Data["sqlServer"]["port"], "-vd:vssdatabase"
             };
             if (credentials)
@@ -102,6 +102,11 @@ namespace TellJiraBitBucketBuildIsDone.Tests {
         public JiraXfc Jira(string server) => new JiraXfc {
             BaseUrl = Url(server, "rest/api/latest/"), Username = (string)Data[server]["user"], Password = (string)Data[server]["password"],
             EToolsStyle = server == "jiraETools"
+        };
+
+        public BitBucketXfc BitBucket() => new BitBucketXfc {
+            BitBucketBaseUri = new Uri(Url("bitBucket")), BitBucketUser = (string)Data["bitBucket"]["user"],
+            BitBucketPassword = (string)Data["bitBucket"]["password"], CredentialCache = new CredentialCache(), Project = "DEMO", Repository = "demo-repo"
         };
 
         /// <summary>The first column of every row of a query on the PostgreSQL behind the SQL Server stand-in.</summary>
