@@ -118,15 +118,15 @@ namespace TellJiraBitBucketBuildIsDone
         {
             string rawData = GetCommitJSon(targetCommit);
 
-            JObject pullRequestInfo = JObject.Parse(rawData);
-            return (string)pullRequestInfo["message"];
+            JObject commitInfo = JObject.Parse(rawData);
+            return (string)commitInfo["message"];
         }
 
         public string CommitDisplayId(string commitId)
         {
             string rawData = GetCommitJSon(commitId);
-            JObject pullRequestInfo = JObject.Parse(rawData);
-            return (string)pullRequestInfo["displayId"];
+            JObject commitInfo = JObject.Parse(rawData);
+            return (string)commitInfo["displayId"];
         }
         /// <summary>
         /// Picks which pull request commit stands for the given commit. With no commit given it
@@ -188,10 +188,10 @@ namespace TellJiraBitBucketBuildIsDone
 
         public IEnumerable<string> CommitParents(string commit)
         {
-            var target = GetCommitJSon(commit);
-            var theCommit = JObject.Parse(target);
-            var p = theCommit["parents"];
-            return p.Select(token => (string)token["id"]);
+            var rawData = GetCommitJSon(commit);
+            var theCommit = JObject.Parse(rawData);
+            var parents = theCommit["parents"];
+            return parents.Select(token => (string)token["id"]);
         }
 
         public Uri BranchCommitsUri(string branch)

@@ -32,17 +32,17 @@ namespace TellJiraBitBucketBuildIsDone
         public void Add(string commitId, string displayId, IList<string> issues, string message,
             Uri commitScreenUri)
         {
-            var x = new CommitIdMessage { commitId = commitId, displayCommitId = displayId, message = message, CommitUri = commitScreenUri};
-            base[string.Empty].Add(x);
+            var commitIdMessage = new CommitIdMessage { commitId = commitId, displayCommitId = displayId, message = message, CommitUri = commitScreenUri};
+            base[string.Empty].Add(commitIdMessage);
             foreach (var issue in issues)
             {
-                List<CommitIdMessage> c;
-                if (!TryGetValue(issue, out c))
+                List<CommitIdMessage> issueMessages;
+                if (!TryGetValue(issue, out issueMessages))
                 {
-                    c = new List<CommitIdMessage>();
-                    this.Add(issue, c);
+                    issueMessages = new List<CommitIdMessage>();
+                    this.Add(issue, issueMessages);
                 }
-                c.Add(x);
+                issueMessages.Add(commitIdMessage);
             }
             Worker.VSSDatabase.ExtendBitBucketCommitIssues(Worker.dbRepositorySN, commitId, issues);
         }

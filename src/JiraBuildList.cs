@@ -74,13 +74,13 @@ namespace TellJiraBitBucketBuildIsDone
                 // Splits at the first colon only, so "a:b:c" gives type "a" and value "b:c". A
                 // trailing colon such as "x:" keeps the whole text as the value with an empty
                 // type.
-                var parts = item.IndexOf(":", StringComparison.InvariantCultureIgnoreCase);
+                var colonPos = item.IndexOf(":", StringComparison.InvariantCultureIgnoreCase);
                 var itemType = "";
                 var itemValue = item;
-                if (parts >= 0 && parts + 1 < item.Length)
+                if (colonPos >= 0 && colonPos + 1 < item.Length)
                 {
-                    itemType = item.Substring(0, parts);
-                    itemValue = item.Substring(parts + 1, item.Length - parts - 1);
+                    itemType = item.Substring(0, colonPos);
+                    itemValue = item.Substring(colonPos + 1, item.Length - colonPos - 1);
                 }
                 if (!stripDupes || !ContainsItem(itemType, itemValue))
                     AddItem(itemType, itemValue);

@@ -499,18 +499,18 @@ namespace TellJiraBitBucketBuildIsDone {
         /// e.g. " AB-1, CD-22 fix" gives AB-1 and CD-22, while "fix AB-1" gives none.
         /// </summary>
         public static System.Collections.Generic.IList<string> ParseIssueIds(string text) {
-            var r = new System.Collections.Generic.List<string>();
-            var rx1 = new Regex(@"\A\s*[A-Z]+-\d+((,|\s)+[A-Z]+-\d+)*");
-            var rx2 = new Regex(@"[A-Z]+-\d+");
-            var m1 = rx1.Match(text);
-            if (m1.Success) {
-                var s = m1.Groups[0].Value;
-                var col = rx2.Matches(s);
-                foreach (Match m2 in col) {
-                    r.Add(m2.Groups[0].Value);
+            var issueIds = new System.Collections.Generic.List<string>();
+            var leadingIssuesRegex = new Regex(@"\A\s*[A-Z]+-\d+((,|\s)+[A-Z]+-\d+)*");
+            var issueIdRegex = new Regex(@"[A-Z]+-\d+");
+            var leadingIssues = leadingIssuesRegex.Match(text);
+            if (leadingIssues.Success) {
+                var issueList = leadingIssues.Groups[0].Value;
+                var issueMatches = issueIdRegex.Matches(issueList);
+                foreach (Match issueMatch in issueMatches) {
+                    issueIds.Add(issueMatch.Groups[0].Value);
                 }
             }
-            return r;
+            return issueIds;
         }
     }
 }

@@ -241,11 +241,11 @@ namespace TellJiraBitBucketBuildIsDone
                 pullRequestTitle = BitBucketXfc.PullRequestTitle(pullRequestId);
             if (String.IsNullOrEmpty(destination))
                 destination = BitBucketXfc.PullRequestDestination(pullRequestId);
-            int prsn = VSSDatabase.SetBitBucketPullRequestData(BitBucketXfc.Project, BitBucketXfc.Repository, pullRequestId, pullRequestTitle, destination);
+            int pullRequestSN = VSSDatabase.SetBitBucketPullRequestData(BitBucketXfc.Project, BitBucketXfc.Repository, pullRequestId, pullRequestTitle, destination);
 
             var issues = Program.ParseIssueIds(pullRequestTitle);
-            VSSDatabase.ExtendBitBucketPullRequestSNIssues(prsn, issues);
-            return prsn;
+            VSSDatabase.ExtendBitBucketPullRequestSNIssues(pullRequestSN, issues);
+            return pullRequestSN;
         }
         /// <summary>
         /// Used during the commit walk, where the title is always fetched fresh and the destination
@@ -254,8 +254,8 @@ namespace TellJiraBitBucketBuildIsDone
         void SetupPullRequest(string pullRequestId, out string pullRequestTitle)
         {
             pullRequestTitle = null;
-            string d = null;
-            SetupPullRequest(pullRequestId, ref pullRequestTitle, ref d);
+            string destination = null;
+            SetupPullRequest(pullRequestId, ref pullRequestTitle, ref destination);
         }
 
         #region Message from commitId
