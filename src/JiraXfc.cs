@@ -37,7 +37,7 @@ namespace TellJiraBitBucketBuildIsDone
                 .Select(i => i["id"].Value<string>())
                 .ToList();
 
-            return results.Any() ? results : (IList<string>)(new[] { defaultCode });
+            return results.Any() ? results : new[] { defaultCode };
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace TellJiraBitBucketBuildIsDone
         {
             try
             {
-                string statusResults = RunQuery("issue", issueId, "status");
+                RunQuery("issue", issueId, "status");
                 return true;
             }
             catch (Exception)
@@ -381,10 +381,7 @@ namespace TellJiraBitBucketBuildIsDone
             if (sccDataField == null)
                 return null;
 
-            JToken fieldVaule = fieldQueryJson["fields"][sccDataField];
-            string fieldString = fieldVaule.Value<string>();
-
-            return fieldString;
+            return fieldQueryJson["fields"][sccDataField].Value<string>();
         }
 
         private void SetIssueField(string issue, string field, string newValue)
@@ -393,8 +390,7 @@ namespace TellJiraBitBucketBuildIsDone
             {
                 JObject escData = new JObject();
                 escData.Add(new JProperty(field, newValue));
-                JObject jObject = escData;
-                JObject editData = new JObject(new JProperty("fields", jObject));
+                JObject editData = new JObject(new JProperty("fields", escData));
                 RunQuery("issue", issue, null, editData.ToString(), "PUT", null);
             }
             catch (Exception)
@@ -504,9 +500,7 @@ namespace TellJiraBitBucketBuildIsDone
         {
             List<string> fixedInFieldNames = FixedInFieldIds.ToList();
 
-            List<string> allFieldIds = fixedInFieldNames.ToList();
-
-            string fieldQueryResult = RunQuery("issue", jira, string.Join(",", allFieldIds.ToArray()), otherQueryParameters: "expand=editmeta");
+            string fieldQueryResult = RunQuery("issue", jira, string.Join(",", fixedInFieldNames.ToArray()), otherQueryParameters: "expand=editmeta");
             JToken fieldQueryJson = JToken.Parse(fieldQueryResult);
 
             string fixedInFieldCode = FirstChildJTokenFrom(fieldQueryJson["editmeta"]["fields"], fixedInFieldNames);
@@ -531,8 +525,7 @@ namespace TellJiraBitBucketBuildIsDone
                 if (newFixedInText != null)
                 {
                     JObject saveableJson = new JObject();
-                    if (newFixedInText != null)
-                        saveableJson.Add(fixedInFieldCode, newFixedInText);
+                    saveableJson.Add(fixedInFieldCode, newFixedInText);
                     JObject updateData = new JObject(new JProperty("fields", saveableJson));
                     RunQuery("issue", jira, null, updateData.ToString(), "PUT", null);
                 }

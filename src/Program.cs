@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Net;
@@ -498,8 +499,8 @@ namespace TellJiraBitBucketBuildIsDone {
         /// Collects issue keys only from a leading run of keys separated by commas or whitespace,
         /// e.g. " AB-1, CD-22 fix" gives AB-1 and CD-22, while "fix AB-1" gives none.
         /// </summary>
-        public static System.Collections.Generic.IList<string> ParseIssueIds(string text) {
-            var issueIds = new System.Collections.Generic.List<string>();
+        public static IList<string> ParseIssueIds(string text) {
+            var issueIds = new List<string>();
             var leadingIssuesRegex = new Regex(@"\A\s*[A-Z]+-\d+((,|\s)+[A-Z]+-\d+)*");
             var issueIdRegex = new Regex(@"[A-Z]+-\d+");
             var leadingIssues = leadingIssuesRegex.Match(text);

@@ -130,7 +130,7 @@ namespace TellJiraBitBucketBuildIsDone {
                             // first column of each row is printed.
                             foreach (DataRow row in ((DataTable)parm.Value).Rows) {
                                 object value = row[0];
-                                Console.WriteLine(value == null ? "      null...," : value == System.DBNull.Value ? "      DBNull...," : string.Format("      {0}...,", value));
+                                Console.WriteLine(value == null ? "      null...," : value == DBNull.Value ? "      DBNull...," : string.Format("      {0}...,", value));
                             }
                         } else Console.WriteLine(parm.Value == null ? "      Null Value" : string.Format("      Value: {0}", parm.Value));
                     }

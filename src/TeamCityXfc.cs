@@ -64,7 +64,7 @@ namespace TellJiraBitBucketBuildIsDone {
             var node = buildInfo.SelectSingleNode("build/startDate");
             var text = node?.InnerText;
             if (text == null) return null;
-            DateTime v = DateTime.MinValue;
+            DateTime v;
             // Accepts the UTC form ending in "Z" first, then a form with an explicit offset; any
             // other form is logged and treated as no date.
             if (DateTime.TryParseExact(text, "yyyyMMddTHHmmssZ", null, DateTimeStyles.AssumeUniversal, out v))
@@ -100,8 +100,8 @@ namespace TellJiraBitBucketBuildIsDone {
             var node = buildInfo.SelectSingleNode("build/buildType/@projectName");
             return node?.InnerText;
         }
-        private System.Xml.XmlDocument lastBuildReport = null;
-        private System.Xml.XmlDocument GetTeamCityData(string buildId) {
+        private XmlDocument lastBuildReport = null;
+        private XmlDocument GetTeamCityData(string buildId) {
             // Only the most recent build is cached, so calls that alternate between build ids
             // fetch again each time.
             if (buildId == lastBuildId) return lastBuildReport;

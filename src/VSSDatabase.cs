@@ -40,7 +40,7 @@ namespace TellJiraBitBucketBuildIsDone
             if (value.HasValue)
                 p.Value = value.Value;
             else
-                p.Value = System.DBNull.Value;
+                p.Value = DBNull.Value;
             cmd.Parameters.Add(p);
         }
         
@@ -51,7 +51,7 @@ namespace TellJiraBitBucketBuildIsDone
             if (value.HasValue)
                 p.Value = value.Value;
             else
-                p.Value = System.DBNull.Value;
+                p.Value = DBNull.Value;
             cmd.Parameters.Add(p);
         }
         
@@ -87,10 +87,10 @@ namespace TellJiraBitBucketBuildIsDone
         void Varchar50Parameter(SqlCommand cmd, string name, string value) {
             SqlParameter p = cmd.CreateParameter();
             p.ParameterName = name;
-            p.SqlDbType = System.Data.SqlDbType.VarChar;
+            p.SqlDbType = SqlDbType.VarChar;
             p.Size = 50;
             if (value == null)
-                p.Value = System.DBNull.Value;
+                p.Value = DBNull.Value;
             else if (value.Length > 50)
                 p.Value = value.Substring(0, 50);
             else
@@ -104,9 +104,9 @@ namespace TellJiraBitBucketBuildIsDone
         void VarcharMaxParameter(SqlCommand cmd, string name, string value) {
             SqlParameter p = cmd.CreateParameter();
             p.ParameterName = name;
-            p.SqlDbType = System.Data.SqlDbType.VarChar;
+            p.SqlDbType = SqlDbType.VarChar;
             if (value == null)
-                p.Value = System.DBNull.Value;
+                p.Value = DBNull.Value;
             else
                 p.Value = value;
             p.Size = -1;
